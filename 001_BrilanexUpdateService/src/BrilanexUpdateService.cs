@@ -25,7 +25,7 @@ namespace BrilanexUpdateService {
             eventLog1.Log = "Application";
             // get Windows drive in case it is not C:\
             string windowsPath = System.Environment.GetFolderPath(Environment.SpecialFolder.System);
-            windowsDrive = windowsPath.Substring(0, 2);
+            windowsDrive = windowsPath == String.Empty ? String.Empty : windowsPath.Substring(0, 2);
             eventLog1.WriteEntry(String.Format("Windows drive: {0}", windowsDrive));
             string programFilesPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string installUpdatePath = String.Format("{0}\\Program Files\\VelriRex\\Brilanex Connection\\{1}", windowsDrive, PROCESSNAME);

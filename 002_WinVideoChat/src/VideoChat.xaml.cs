@@ -133,7 +133,7 @@ namespace WinVideoChat
                 outgoingRing.Stop();
             }
 
-            String filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\VirnetX\Brilanex Connection\outgoing_call.wav";
+            String filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\VelriRex\Brilanex Connection\outgoing_call.wav";
             outgoingRing = new SoundPlayer(filePath);
             try
             {
@@ -329,7 +329,7 @@ namespace WinVideoChat
             {
                 Switcher.Switch(videoChatPage);
             }
-            String filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\VirnetX\Brilanex Connection\connecting.wav";
+            String filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\VelriRex\Brilanex Connection\connecting.wav";
             outgoingRing = new SoundPlayer(filePath);
             try
             {

@@ -1,0 +1,8 @@
+namespace WinVideoChat
+{
+    public enum ConnectType
+    {
+        VIDEO_CHAT,
+        VOIP_CHAT
+    }
+}

@@ -1,0 +1,7 @@
+namespace WinVideoChat
+{
+    public interface ISwitchable
+    {
+        void UtilizeState(object state);
+    }
+}
