@@ -28,15 +28,19 @@ namespace BrilanexUpdateService.Tests {
         static List<string> RunUntilStopped(params string[] args) {
             Service service = new Service();
             EventLog log = new EventLog("Application");
-            int first = log.Entries.Count;
+            int next = log.Entries.Count;
+            List<string> messages = new List<string>();
             service.Start(args);
-            for (int i = 0; i < 300; i++) {
-                List<string> messages = log.Entries.Cast<EventLogEntry>().Skip(first)
-                    .Where(e => e.Source == "BrilanexUpdateService").Select(e => e.Message).ToList();
+            for (Stopwatch watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 15; Thread.Sleep(50)) {
+                for (int count = log.Entries.Count; next < count; next++) {
+                    EventLogEntry entry = log.Entries[next];
+                    if (entry.Source == "BrilanexUpdateService") {
+                        messages.Add(entry.Message);
+                    }
+                }
                 if (messages.Any(m => m.StartsWith("Exception attempting to schedule") || m.StartsWith("Found 0 "))) {
                     return messages;
                 }
-                Thread.Sleep(50);
             }
             throw new TimeoutException("the service did not stop itself");
         }
