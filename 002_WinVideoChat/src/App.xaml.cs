@@ -63,6 +63,7 @@ namespace WinVideoChat
                                 MessageBoxButton.OK, 
                                 MessageBoxImage.Asterisk);
                 this.Shutdown(-1);
+                return;
             }
              
             try
@@ -171,9 +172,9 @@ namespace WinVideoChat
 
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    // This is queued, so it runs after this handler returns. Its result replaces
-                    // any earlier SetVideoEnabled call, including one made for --no-video.
-                    bool videoAllowed = UnmanagedVideoChatFramework.IsVideoAllowed();
+                    // This is queued, so it runs after this handler returns. It can only turn video
+                    // off, so a --no-video request above stays in force.
+                    bool videoAllowed = UnmanagedVideoChatFramework.IsVideoAllowed() && WinVideoChat.MainWindow.voipPage.bIsVideoAllowed;
                     mainWindow.SetVideoEnabled(videoAllowed);
                 }));
             }

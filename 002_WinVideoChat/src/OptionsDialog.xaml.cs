@@ -15,7 +15,7 @@ namespace WinVideoChat
         /// These are static, so the last selection and mic level carry over between dialog
         /// instances.
         /// </summary>
-        static int currentDeviceId;
+        internal static int currentDeviceId;
         static uint currentMicLevel;
         static bool isInitialized;
 
@@ -31,9 +31,9 @@ namespace WinVideoChat
                 this.deviceCombo.Items.Add(UnmanagedVideoChatFramework.GetDeviceName(i));
             }
             
-            // The device list is always shown with device 0 selected. A selection change event for
-            // index 0 makes no delegate call, since it equals currentDeviceId.
-            currentDeviceId = 0;
+            // The device list is shown with the last selection; the video page sets it back to 0
+            // when it opens a new preview. Selecting it here makes no delegate call, since it
+            // equals currentDeviceId.
             this.deviceCombo.SelectedIndex = currentDeviceId;
             // When the device has AEC, the mic level slider is hidden and the level is neither
             // read nor set.

@@ -165,8 +165,9 @@ namespace WinVideoChat
             int bufferLen = 512;
             StringBuilder sb = new StringBuilder(bufferLen);
             // The return value is treated as a byte count of the name as the engine wrote it, not
-            // a character count; it is compared against the UTF-16 length below.
-            int numBytes = GetPeerName(peerSecureName, sb, bufferLen);
+            // a character count; it is compared against the UTF-16 length below. A negative
+            // count is taken as 0.
+            int numBytes = Math.Max(0, GetPeerName(peerSecureName, sb, bufferLen));
             string strConvert = sb.ToString();
             // Get the length of the string to verify we're not getting confused
             byte[] utf16Bytes = Encoding.Unicode.GetBytes(strConvert);

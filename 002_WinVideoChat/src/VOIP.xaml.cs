@@ -70,6 +70,10 @@ namespace WinVideoChat
                 // show label "Unmute"
                 MuteButton.Content = Properties.Resources.Str_Unmute;
             }
+            else
+            {
+                MuteButton.Content = Properties.Resources.Str_Mute;
+            }
 
             // Loading this panel switches the engine to voice mode, also when returning from the
             // video page.

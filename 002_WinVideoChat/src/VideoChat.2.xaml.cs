@@ -37,9 +37,14 @@ namespace WinVideoChat
             previewControl = new ControlHost(ControlHostElement.ActualHeight, ControlHostElement.ActualWidth);
             ControlHostElement.Child = previewControl;
             preview = new UnmanagedPreviewClass(previewControl.hwndHostWindow);
+            OptionsDialog.currentDeviceId = 0;
             if(UnmanagedVideoChatFramework.GetMicrophoneMuted())
             {
                 MuteButton.Content = Properties.Resources.Str_Unmute;
+            }
+            else
+            {
+                MuteButton.Content = Properties.Resources.Str_Mute;
             }
 
             // With no camera the page falls back to voice only, which disposes the preview.
@@ -50,10 +55,9 @@ namespace WinVideoChat
             }
             else
             {
+                shouldDraw = true;
                 UnmanagedVideoChatFramework.SetMode(ConnectType.VIDEO_CHAT);
             }
-
-            shouldDraw = true;
         }
 
         /// <summary>
@@ -107,6 +111,7 @@ namespace WinVideoChat
                     img.CacheOption = BitmapCacheOption.OnLoad;
                     img.EndInit();
                 }
+                picture.Dispose();
 
                 // After the switch to voice only, frames still arrive and are replaced by an empty
                 // image.
@@ -134,7 +139,10 @@ namespace WinVideoChat
         private bool SetDevice(int deviceNum)
         {
 
-          preview.ConnectToDevice(deviceNum);
+          if(preview != null)
+          {
+              preview.ConnectToDevice(deviceNum);
+          }
           return true;
         }
 
@@ -145,6 +153,7 @@ namespace WinVideoChat
             if (preview == null)
             {
                 preview = new UnmanagedPreviewClass(previewControl.hwndHostWindow);
+                OptionsDialog.currentDeviceId = 0;
                 BitmapImage cameraOn = new BitmapImage(new Uri("cameraon.png", UriKind.RelativeOrAbsolute));
                 CameraButton.Source = cameraOn;
             }

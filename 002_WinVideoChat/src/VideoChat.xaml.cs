@@ -283,7 +283,7 @@ namespace WinVideoChat
                     if (userBeingPrompted)
                         return;
                     // if VideoAllowed == false then come back with a no. Else show a msgbox that the other peer wants us to switch to Video.
-                    if (!UnmanagedVideoChatFramework.IsVideoAllowed())
+                    if (!UnmanagedVideoChatFramework.IsVideoAllowed() || !voipPage.bIsVideoAllowed)
                     {
                         UnmanagedVideoChatFramework.SetMode(ConnectType.VOIP_CHAT);
                         return;

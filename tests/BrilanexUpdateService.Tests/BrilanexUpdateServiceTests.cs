@@ -33,7 +33,12 @@ namespace BrilanexUpdateService.Tests {
             service.Start(args);
             for (Stopwatch watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 15; Thread.Sleep(50)) {
                 for (int count = log.Entries.Count; next < count; next++) {
-                    EventLogEntry entry = log.Entries[next];
+                    EventLogEntry entry;
+                    try {
+                        entry = log.Entries[next];
+                    } catch (NullReferenceException) {
+                        break; // Mono counts an entry's file before it is written; read it on the next poll
+                    }
                     if (entry.Source == "BrilanexUpdateService") {
                         messages.Add(entry.Message);
                     }
