@@ -270,7 +270,7 @@ namespace WinVideoChat
             }));
         }
 
-        public void AppModeChagedByPeer(bool bVideo)
+        public void AppModeChangedByPeer(bool bVideo)
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -377,7 +377,7 @@ namespace WinVideoChat
             peerAnswered = PeerAnsweredCall;
             peerClosed = PeerClosedConnection;
             drawPeer = videoChatPage.UpdatePeerImage;
-            appModeChanged = AppModeChagedByPeer;
+            appModeChanged = AppModeChangedByPeer;
             peerRinging = PeerRinging;
             acceptPeerCall = AcceptPeerCall;
         }
