@@ -27,7 +27,6 @@ namespace BrilanexUpdateService {
             string windowsPath = System.Environment.GetFolderPath(Environment.SpecialFolder.System);
             windowsDrive = windowsPath == String.Empty ? String.Empty : windowsPath.Substring(0, 2);
             eventLog1.WriteEntry(String.Format("Windows drive: {0}", windowsDrive));
-            string programFilesPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string installUpdatePath = String.Format("{0}\\Program Files\\VelriRex\\Brilanex Connection\\{1}", windowsDrive, PROCESSNAME);
             eventLog1.WriteEntry(String.Format("installUpdatesPath {0}", installUpdatePath));
             installUpdatesProcess = new Process();
@@ -118,10 +117,7 @@ namespace BrilanexUpdateService {
                         TaskScheduler.TaskDefinition td = ts.NewTask();
                         td.RegistrationInfo.Description = "Update the BrilanexUpdateService executable";
 
-                        DateTime rundatetime = System.DateTime.Now;
-                        rundatetime = rundatetime.AddSeconds(10);
-                        TaskScheduler.TimeTrigger trigger = new TaskScheduler.TimeTrigger(rundatetime);
-                        td.Triggers.Add(trigger);
+                        td.Triggers.Add(new TaskScheduler.TimeTrigger(System.DateTime.Now.AddSeconds(10)));
 
                         string system = System.Environment.GetFolderPath(Environment.SpecialFolder.System);
 

@@ -401,7 +401,7 @@ namespace WinVideoChat
         static extern uint RegisterWindowMessage(string lpString);
         private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if ((uint)msg == (uint)WINBRILANEX_EXIT_BRILANEX)
+            if ((uint)msg == WINBRILANEX_EXIT_BRILANEX)
             {
                 // This is Windows telling us to close.  So we can't display any windows (not that that would work anyhow since The Desktop is torn down
                 //  and we are no longer visible / active / have focus.)
@@ -432,7 +432,7 @@ namespace WinVideoChat
             if (s != null)
                 s.UtilizeState(state);
             else
-                throw new ArgumentException("NextPage is not ISWitchable. " + nextPage.Name.ToString());
+                throw new ArgumentException("NextPage is not ISWitchable. " + nextPage.Name);
         }
 
         private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)

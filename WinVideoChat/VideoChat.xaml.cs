@@ -92,7 +92,7 @@ namespace WinVideoChat
         {
             // Invoke blocks the calling thread until this delegate finishes, so the buffer, which
             // the Bitmap wraps without copying, stays valid while the frame is saved.
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 // GDI+ needs stride to be a multiple of 4; at 24 bits per pixel a 640-pixel row
                 // needs at least 1920 bytes.
@@ -121,7 +121,7 @@ namespace WinVideoChat
                     return;
                 }
                 peerImageControl.Source = img;
-            }));
+            });
         }
 
         private void On_EndCall(object sender, RoutedEventArgs e)
@@ -154,14 +154,12 @@ namespace WinVideoChat
             {
                 preview = new UnmanagedPreviewClass(previewControl.hwndHostWindow);
                 OptionsDialog.currentDeviceId = 0;
-                BitmapImage cameraOn = new BitmapImage(new Uri("cameraon.png", UriKind.RelativeOrAbsolute));
-                CameraButton.Source = cameraOn;
+                CameraButton.Source = new BitmapImage(new Uri("cameraon.png", UriKind.RelativeOrAbsolute));
             }
             else
             {
                 DisposePreview();
-                BitmapImage cameraOff = new BitmapImage(new Uri("cameraoff.png", UriKind.RelativeOrAbsolute));
-                CameraButton.Source = cameraOff;
+                CameraButton.Source = new BitmapImage(new Uri("cameraoff.png", UriKind.RelativeOrAbsolute));
             }
         }
 
